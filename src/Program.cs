@@ -234,4 +234,40 @@ namespace CaltaTia.Installer {
             foreach (string folder in new[] { "modules", "mods", "data/things" }) if (!Directory.Exists(Paths.Within(root,folder))) throw new InvalidDataException("O pacote completo do cliente está ausente.");
         }
     }
+    static class Program {
+        [STAThread] static void Main() { Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.Run(new InstallerWindow()); }
+    }
+    sealed class InstallerWindow : Form {
+        readonly TextBox folder = new TextBox { Bounds = new Rectangle(12, 32, 380, 23) };
+        readonly Button browse = new Button { Text = "Procurar…", Bounds = new Rectangle(398, 31, 100, 25) };
+        readonly ProgressBar bar = new ProgressBar { Bounds = new Rectangle(12, 68, 486, 20) };
+        readonly Label status = new Label { Bounds = new Rectangle(12, 94, 486, 40) };
+        readonly Button install = new Button { Text = "Instalar", Bounds = new Rectangle(186, 140, 100, 28) };
+        readonly Button cancel = new Button { Text = "Cancelar", Bounds = new Rectangle(292, 140, 100, 28), Enabled = false };
+        readonly Button play = new Button { Text = "Jogar", Bounds = new Rectangle(398, 140, 100, 28) };
+        Installation installation = Installation.LoadPreferred();
+        CancellationTokenSource running;
+        internal InstallerWindow() {
+            Text = "Instalador do Obravex"; ClientSize = new Size(510, 180); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen;
+            folder.Text = installation.Root;
+            Controls.AddRange(new Control[] { new Label { Text = "Pasta de instalação:", Bounds = new Rectangle(12, 12, 380, 18) }, folder, browse, bar, status, install, cancel, play });
+            browse.Click += delegate { using (var dialog = new FolderBrowserDialog { SelectedPath = folder.Text }) if (dialog.ShowDialog(this) == DialogResult.OK) folder.Text = dialog.SelectedPath; };
+            install.Click += delegate { Install(); };
+            cancel.Click += delegate { running.Cancel(); };
+            play.Click += delegate { try { installation.Launch(); } catch (Exception ex) { Fail(ex); } };
+        }
+        async void Install() {
+            install.Enabled = play.Enabled = false; cancel.Enabled = true; running = new CancellationTokenSource();
+            var progress = new Progress<ProgressInfo>(info => { bar.Value = info.Percent; status.Text = info.Message; if (info.Applying) cancel.Enabled = false; });
+            try {
+                installation = Installation.Select(folder.Text);
+                await installation.Run(running.Token, progress);
+                installation.Remember(); installation.Shortcut();
+                status.Text = installation.LastRepair.Summary;
+            } catch (OperationCanceledException) when (running.IsCancellationRequested) { status.Text = "Instalação cancelada."; }
+            catch (Exception ex) { Fail(ex); }
+            finally { running.Dispose(); running = null; install.Enabled = play.Enabled = true; cancel.Enabled = false; }
+        }
+        void Fail(Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
+    }
 }
