@@ -32,7 +32,7 @@ namespace CaltaTia.Installer
         /// </summary>
         internal static void Response(HttpResponseMessage response, Uri requested)
         {
-            if (requested.Scheme != Uri.UriSchemeHttps || (requested.Host != "cliente.example" && requested.Host != "espelho.example") || requested.Port != 443 || !string.IsNullOrEmpty(requested.UserInfo))
+            if (requested.Scheme != Uri.UriSchemeHttps || (requested.Host != "cliente.example" && requested.Host != "antigo.example") || requested.Port != 443 || !string.IsNullOrEmpty(requested.UserInfo))
             {
                 throw new InvalidDataException("Origem do download recusada.");
             }
