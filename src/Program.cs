@@ -227,7 +227,7 @@ namespace CaltaTia.Installer {
         internal static void Essentials(string root) {
             // Uses the first client executable found in this order; the last name is required by
             // the loop below.
-            string client = File.Exists(Paths.Within(root,"Obravex.exe")) ? "Obravex.exe" : (File.Exists(Paths.Within(root,"CaltaTia.exe")) ? "CaltaTia.exe" : "Dorratec013.exe");
+            string client = File.Exists(Paths.Within(root,"Obravex.exe")) ? "Obravex.exe" : (File.Exists(Paths.Within(root,"CaltaTia.exe")) ? "CaltaTia.exe" : "Seltefen.exe");
             foreach (string file in new[] { client, "init.lua", "data/setup.otml", "modules/updater/updater.lua" }) {
                 string path=Paths.Within(root,file); Paths.NoLinks(path); if (!File.Exists(path) || new FileInfo(path).Length==0) throw new InvalidDataException("O pacote não contém todos os arquivos necessários do cliente.");
             }
