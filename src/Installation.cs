@@ -306,8 +306,9 @@ namespace CaltaTia.Installer {
                 else if ((bool)value["previous"] && !Directory.Exists(Target)) throw new IOException("A recuperação automática não encontrou a versão anterior. Nenhuma outra pasta foi removida.");
             }
             // Reached both after a rollback and when the journal was already marked committed; in
-            // either case only the leftover stage and the journal remain to be cleaned.
+            // either case the leftover stage, a committed swap's backup and the journal remain to be cleaned.
             if (Directory.Exists(stagePath)) Paths.DeleteOwned(Root, stagePath);
+            if (Directory.Exists(backupPath)) Paths.DeleteOwned(Root, backupPath);
             File.Delete(Journal);
         }
 
@@ -382,9 +383,10 @@ namespace CaltaTia.Installer {
                 // interrupt it halfway through the swap; a mismatch throws and the catch below
                 // restores the previous version.
                 CheckFiles(expected, Target, CancellationToken.None, progress, true);
-                // Marking the journal as committed before deleting it means that if a crash hits
-                // between the two, Recover keeps the new client rather than rolling back.
+                // Marking the journal as committed before deleting the backup and the journal means
+                // that if a crash hits in between, Recover keeps the new client and finishes the cleanup.
                 WriteJournal(stage, backup, previous, true);
+                if (Directory.Exists(backupPath)) Paths.DeleteOwned(Root, backupPath);
                 File.Delete(Journal);
                 changed = false;
                 Register();
