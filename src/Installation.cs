@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -487,6 +484,6 @@ namespace CaltaTia.Installer {
             internal int Checked, Missing, Changed, Pending;
             internal string Summary { get { return "Reparo concluído: " + Missing + " ausentes, " + Changed + " diferentes e " + Pending + " pendências corrigidas. " + Checked + " arquivos conferidos."; } }
         }
-        private sealed class ExpectedFile { internal string Relative, Hash; internal Int64 Size; }
+        private sealed class ExpectedFile { internal string Relative, Hash; internal long Size; }
     }
 }

@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -6,9 +5,8 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -139,7 +137,7 @@ namespace CaltaTia.Installer {
     }
     static class Package {
         internal const long MaxExpanded = 8589934592L, MaxFile = 1073741824L;
-        internal static string Hash(string path) { using (var stream=File.OpenRead(path)) using (var sha=System.Security.Cryptography.SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-","").ToLowerInvariant(); }
+        internal static string Hash(string path) { using (var stream=File.OpenRead(path)) using (var sha=SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-","").ToLowerInvariant(); }
         internal static void Verify(string zip, Release release) {
             // The size is compared first, so a wrong length fails without hashing the whole file.
             if (new FileInfo(zip).Length != release.Size || !string.Equals(Hash(zip), release.Hash, StringComparison.Ordinal)) throw new InvalidDataException("O download está incompleto ou não corresponde à versão publicada. Tente novamente.");

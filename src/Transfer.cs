@@ -17,7 +17,7 @@ namespace CaltaTia.Installer
         {
             // If the stream ignores the token, disposing it on cancellation ends a pending read.
             // Errors from a stream that is already closed are dropped.
-            using (token.Register(delegate { try { stream.Dispose(); } catch (System.IO.IOException) { } catch (System.ObjectDisposedException) { } }))
+            using (token.Register(delegate { try { stream.Dispose(); } catch (IOException) { } catch (ObjectDisposedException) { } }))
             {
                 // Any failure raised after cancellation, such as from the disposed stream, is
                 // reported as cancellation rather than as the raw I/O error.
