@@ -147,7 +147,7 @@ namespace CaltaTia.Installer {
             // parsed.
             if (zip.Entries.Count == 0 || zip.Entries.Count > 50000) throw new InvalidDataException("Quantidade de arquivos inválida no pacote.");
             var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var directories = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var files = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             long total = 0;
             foreach (ZipArchiveEntry entry in zip.Entries) {
                 string output = Paths.Entry(entry.FullName);
@@ -159,9 +159,9 @@ namespace CaltaTia.Installer {
                 // The high 16 bits hold a Unix mode; only a directory type on folder entries or a
                 // regular-file type on files is allowed, and 0 means no Unix type was set.
                 uint unix = ((uint)entry.ExternalAttributes >> 16) & 0xF000;
-                // Bit 0x400 is the Windows reparse-point attribute, so links packed on Windows are
-                // rejected as well.
-                if ((((uint)entry.ExternalAttributes & 0x400) != 0) || (unix != 0 && unix != (folder ? 0x4000u : 0x8000u))) throw new InvalidDataException("Links e tipos especiais não são permitidos no ZIP.");
+                // The low bits hold Windows attributes, so links packed on Windows are rejected
+                // by their reparse-point attribute as well.
+                if ((((FileAttributes)entry.ExternalAttributes & FileAttributes.ReparsePoint) != 0) || (unix != 0 && unix != (folder ? 0x4000u : 0x8000u))) throw new InvalidDataException("Links e tipos especiais não são permitidos no ZIP.");
                 // Ratio limit only for entries above 1 MiB; for example 2 MiB stored in 1 KiB
                 // gives 2048 and is rejected. Math.Max avoids dividing by zero when the compressed
                 // length is 0.
@@ -169,14 +169,13 @@ namespace CaltaTia.Installer {
                 // checked makes an overflowing sum throw instead of wrapping below MaxExpanded.
                 total = checked(total+entry.Length);
                 if (total > MaxExpanded) throw new InvalidDataException("O pacote descompactado é grande demais.");
-                // Records file paths, not folders: the loop below rejects any entry whose parent
-                // path is one of these files.
-                if (!folder) directories.Add(output);
+                // The loop below rejects any entry whose parent path is one of these files.
+                if (!folder) files.Add(output);
             }
             foreach (string name in names) {
                 int slash=name.LastIndexOf('/');
                 // Walks every ancestor of the name, so "a/b/c" checks "a/b" and then "a".
-                while (slash >= 0) { if (directories.Contains(name.Substring(0,slash))) throw new InvalidDataException("Conflito entre arquivo e pasta no ZIP."); slash=name.LastIndexOf('/', slash-1); }
+                while (slash >= 0) { if (files.Contains(name.Substring(0,slash))) throw new InvalidDataException("Conflito entre arquivo e pasta no ZIP."); slash=name.LastIndexOf('/', slash-1); }
             }
             return total;
         }
