@@ -15,7 +15,7 @@ using System.Windows.Forms;
 namespace CaltaTia.Installer {
     sealed class Release {
         internal const string Origin = "https://cliente.example";
-        internal const string OriginAntigo = "https://antigo.example";
+        internal const string LegacyOrigin = "https://antigo.example";
         internal const long MaxZip = 2147483648L;
         internal string Id;
         internal string Hash;
@@ -43,7 +43,7 @@ namespace CaltaTia.Installer {
             string path = "/downloads/releases/" + rel.Id + "/Obravex-Cliente.zip";
             string legacyPath = "/downloads/releases/" + rel.Id + "/Caltatia-Cliente.zip";
             string canonical = Origin + path, legacyCanonical = Origin + legacyPath;
-            string legacyAlt = OriginAntigo + path, legacyAltLegacyPath = OriginAntigo + legacyPath;
+            string legacyAlt = LegacyOrigin + path, legacyAltLegacyPath = LegacyOrigin + legacyPath;
             string actual = map["url"] as string;
             // Size must be between 1 byte and 2 GiB.
             if (!ValidId(rel.Id) || !Regex.IsMatch(rel.Hash ?? "", @"\A[a-f0-9]{64}\z") || rel.Size <= 0 || rel.Size > MaxZip ||

@@ -84,8 +84,8 @@ public class InstallerTests
         Assert.Throws<InvalidDataException>(() => Transfer.Response(new HttpResponseMessage(HttpStatusCode.Found), new Uri(ClientUrl)));
         Assert.Throws<HttpRequestException>(() => Transfer.Response(new HttpResponseMessage(HttpStatusCode.NotFound), new Uri(ClientUrl)));
         // Every address the manifest accepts is one the download accepts.
-        string antigo = "\"" + Release.OriginAntigo + "/downloads/releases/" + Id + "/Caltatia-Cliente.zip\"";
-        Transfer.Response(ok, Release.Parse(Manifest(new Dictionary<string, string> { { "url", antigo } })).Url);
+        string legacy = "\"" + Release.LegacyOrigin + "/downloads/releases/" + Id + "/Caltatia-Cliente.zip\"";
+        Transfer.Response(ok, Release.Parse(Manifest(new Dictionary<string, string> { { "url", legacy } })).Url);
 
         var release = new Release { Id = Id, Size = 10, Hash = new string('a', 64), Url = new Uri(ClientUrl) };
         Assert.Equal("O tamanho do download não confere com a versão publicada.", Download(release, new ByteArrayContent(new byte[11])));
