@@ -338,7 +338,7 @@ namespace CaltaTia.Installer {
         }
         internal void Apply(string zip, Release release, CancellationToken token, IProgress<ProgressInfo> progress, Action<string> checkpoint = null) {
             LastRepair = null;
-            // Recupera um encerramento anterior antes de criar outro estágio.
+            // Recovers from an earlier interrupted run before creating another stage.
             Recover();
             Package.Verify(zip, release);
             token.ThrowIfCancellationRequested();
@@ -387,8 +387,8 @@ namespace CaltaTia.Installer {
                 File.Delete(Journal);
                 changed = false;
                 Register();
-                // O reparo só é informado após ser encerrado; uma queda não
-                // deve deixar uma mensagem de sucesso sem commit.
+                // The repair is reported only once it is committed, so a crash never leaves a
+                // success message without a commit.
                 LastRepair = report;
             } catch { if (changed) Recover(); throw; } finally { if (!File.Exists(Journal) && Directory.Exists(stagePath)) Paths.DeleteOwned(Root, stagePath); }
         }
